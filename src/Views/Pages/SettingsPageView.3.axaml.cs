@@ -1,0 +1,146 @@
+using System;
+using System.Reactive;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.ReactiveUI;
+using Gml.Launcher.Core.Helper;
+using Gml.Launcher.Resources.Langs;
+using Gml.Launcher.ViewModels.Pages;
+using Gml.Launcher.Views.Controls;
+using Gml.Notification.Avalonia.Core;
+using ReactiveUI;
+using SkiaSharp;
+using Avalonia.Platform.Storage;
+
+namespace Gml.Launcher.Views.Pages;
+
+public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewModel>
+{
+    /// <summary>
+    /// Builds one device row; its bindings resolve against the row's DataContext, which must expose
+    /// Title, Subtitle, ActionText and ActionCommand.
+    /// </summary>
+    private Control CreateDeviceRow()
+    {
+        var border = new Border
+        {
+            Margin = new Thickness(0, 3, 0, 3),
+            Padding = new Thickness(12, 6, 12, 6),
+            MinHeight = 50,
+            Background = this.FindResource("VxRow") as IBrush,
+            BorderBrush = this.FindResource("VxLine") as IBrush,
+            BorderThickness = new Thickness(1, 1, 1, 1)
+        };
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("22,12,*,Auto")
+        };
+        border.Child = grid;
+
+        var icon = new PathIcon
+        {
+            Data = this.FindResource("PxDeviceLaptop") as Geometry,
+            Width = 22,
+            Height = 22,
+            Foreground = this.FindResource("VxSoft") as IBrush
+        };
+        grid.Children.Add(icon);
+
+        var textPanel = new StackPanel
+        {
+            Spacing = 2,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(textPanel, 2);
+        grid.Children.Add(textPanel);
+
+        var title = new TextBlock
+        {
+            FontSize = 15,
+            Foreground = this.FindResource("VxText") as IBrush,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        textPanel.Children.Add(title);
+
+        var subtitle = new TextBlock
+        {
+            FontSize = 13,
+            Foreground = this.FindResource("VxMuted") as IBrush,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        textPanel.Children.Add(subtitle);
+
+        var actionButton = new Button3D
+        {
+            Height = 36,
+            FontSize = 14,
+            Padding = new Thickness(14, 0, 14, 5),
+            Margin = new Thickness(10, 0, 0, 0)
+        };
+        actionButton.Classes.Add("dark");
+        Grid.SetColumn(actionButton, 3);
+        // The converter is looked up once here; if the "Upper" resource is missing the cast yields
+        // null and the text binds unconverted.
+        actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionText")
+        {
+            Converter = this.FindResource("Upper") as IValueConverter
+        });
+        actionButton.Bind(Button.CommandProperty, new Binding("ActionCommand"));
+        grid.Children.Add(actionButton);
+
+        return border;
+    }
+
+    /// <summary>
+    /// Builds one info row bound to Label, Value, ValueBrush and Note on the DataContext.
+    /// </summary>
+    private Control CreateInfoRow()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("130,*,Auto"),
+            Height = 34
+        };
+
+        var label = new TextBlock
+        {
+            FontSize = 14,
+            Foreground = new ImmutableSolidColorBrush(0xFF6B6C7Bu),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        grid.Children.Add(label);
+
+        var value = new TextBlock
+        {
+            FontSize = 15,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(value, 1);
+        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        // The value's colour comes from the bound item, so each row can tint its value
+        // differently.
+        value.Bind(TextBlock.ForegroundProperty, new Binding("ValueBrush"));
+        grid.Children.Add(value);
+
+        var note = new TextBlock
+        {
+            FontSize = 14,
+            Foreground = new ImmutableSolidColorBrush(0xFF6B6C7Bu),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(note, 2);
+        note.Bind(TextBlock.TextProperty, new Binding("Note"));
+        grid.Children.Add(note);
+
+        return grid;
+    }
+}
