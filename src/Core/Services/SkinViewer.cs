@@ -285,7 +285,7 @@ public abstract class SkinViewer
     {
         // Enlarges a part by a whole factor with box sampling, keeping the hard pixel edges of the
         // skin.
-        SixLabors.ImageSharp.Size newSize = croppedHead.Size;
+        SixLabors.ImageSharp.Size newSize = croppedHead.Size();
         croppedHead = croppedHead.Clone(ctx => ctx.Resize(
             newSize.Width * cloakScaleFactor, newSize.Height * cloakScaleFactor, KnownResamplers.Box));
         return croppedHead;
@@ -320,5 +320,17 @@ public abstract class SkinViewer
         // The stream is returned from inside a using block, so it is disposed on return; callers
         // can only use ToArray on it.
         return memoryStream;
+    }
+}
+
+/// <summary>
+/// ImageSharp 2.1 keeps no decoded format in the metadata. Images here are loaded only through
+/// PngOnlyImage.Options, which decodes PNG alone, so the decoded format is always PNG.
+/// </summary>
+file static class DecodedFormatExtensions
+{
+    extension(SixLabors.ImageSharp.Metadata.ImageMetadata metadata)
+    {
+        public SixLabors.ImageSharp.Formats.IImageFormat? DecodedImageFormat => SixLabors.ImageSharp.Formats.Png.PngFormat.Instance;
     }
 }

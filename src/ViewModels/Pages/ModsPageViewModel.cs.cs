@@ -32,6 +32,7 @@ public class ModsPageViewModel : PageViewModelBase
     private readonly ISystemService _systemService;
     private readonly string _modsDirectory;
     private readonly HttpClient _httpClient;
+    private static readonly string ModrinthApi = Environment.GetEnvironmentVariable("MODRINTH_API") ?? "https://api.modrinth.com";
     
     public MainWindowViewModel MainViewModel { get; }
     public OverviewPageViewModel OverviewViewModel { get; }
@@ -69,6 +70,7 @@ public class ModsPageViewModel : PageViewModelBase
     public ICommand SearchCommand { get; }
     public ICommand InstallModCommand { get; }
     public ICommand RemoveModCommand { get; }
+    public ICommand HomeCommand { get; }
     
     public ModsPageViewModel(
         IScreen screen,
@@ -117,6 +119,7 @@ public class ModsPageViewModel : PageViewModelBase
         SearchCommand = ReactiveCommand.CreateFromTask(SearchModrinthAsync);
         InstallModCommand = ReactiveCommand.CreateFromTask<ModrinthProject>(InstallModAsync);
         RemoveModCommand = ReactiveCommand.Create<LocalModInfo>(RemoveMod);
+        HomeCommand = ReactiveCommand.Create(() => { MainViewModel.Router.Navigate.Execute(OverviewViewModel); });
 
         // This throws InvalidCastException unless the screen is the main window view model.
         MainViewModel = (MainWindowViewModel)screen;
@@ -178,7 +181,7 @@ public class ModsPageViewModel : PageViewModelBase
             var encodedQuery = Uri.EscapeDataString(SearchQuery);
             // Within a facet group the values are ORed, and groups are ANDed. This asks for
             // projects of type mod that are client-side required or optional, at most 20.
-            var searchUrl = $"https://api.modrinth.com/v2/search?query={encodedQuery}&facets=[[\"project_type:mod\"],[\"client_side:required\",\"client_side:optional\"]]&limit=20";
+            var searchUrl = $"{ModrinthApi}/v2/search?query={encodedQuery}&facets=[[\"project_type:mod\"],[\"client_side:required\",\"client_side:optional\"]]&limit=20";
 
             var response = await _httpClient.GetStringAsync(searchUrl);
             var searchResults = JsonSerializer.Deserialize<ModrinthSearchResult>(response);
@@ -231,7 +234,7 @@ public class ModsPageViewModel : PageViewModelBase
             project.IsInstalling = true;
 
             // Получаем информацию о версии мода
-            var versionUrl = $"https://api.modrinth.com/v2/project/{project.Slug}/version";
+            var versionUrl = $"{ModrinthApi}/v2/project/{project.Slug}/version";
             var response = await _httpClient.GetStringAsync(versionUrl);
             var versions = JsonSerializer.Deserialize<List<ModrinthVersion>>(response) ?? new List<ModrinthVersion>();
 
@@ -391,7 +394,7 @@ public class ModsPageViewModel : PageViewModelBase
                     if (string.IsNullOrWhiteSpace(searchTerm)) continue;
 
                     // The term is not URI-escaped, and only the top hit's icon is used.
-                    var searchUrl = $"https://api.modrinth.com/v2/search?query={searchTerm}&limit=1";
+                    var searchUrl = $"{ModrinthApi}/v2/search?query={searchTerm}&limit=1";
                     var response = await client.GetStringAsync(searchUrl);
                     
                     using var doc = JsonDocument.Parse(response);

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -12,7 +14,6 @@ using Gml.Client.Interfaces;
 using Gml.Launcher.Assets.Resources;
 using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
-using Gml.Launcher.Core.Storages;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.ViewModels.Components;

@@ -272,7 +272,7 @@ namespace Gml.Launcher.Views.Components
                     Orientation = Orientation.Horizontal,
                     Spacing = 12,
                     VerticalAlignment = VerticalAlignment.Center,
-                    Children = { title, CreateCounter("TotalCount", false) }
+                    Children = { title, CreateCounter("FriendsCount", false) }
                 }
             };
 
@@ -286,8 +286,8 @@ namespace Gml.Launcher.Views.Components
             nameBox.Classes.Add("vx");
             nameBox.SetValue(TemplatedControl.BorderBrushProperty, FindAppResource("VxLineHi"));
             // The Binding has no explicit mode, so TextBox.Text falls back to its default two-way
-            // binding and typing writes AddFriendName back to the view model.
-            nameBox.Bind(TextBox.TextProperty, new Binding("AddFriendName"));
+            // binding and typing writes SearchText back to the view model.
+            nameBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
 
             var addIcon = new PathIcon { Width = 22, Height = 22 };
             addIcon.SetValue(PathIcon.DataProperty, FindAppResource("PxUserPlus"));

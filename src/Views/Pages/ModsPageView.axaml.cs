@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.ReactiveUI;
@@ -8,21 +6,8 @@ using ReactiveUI;
 
 namespace Gml.Launcher.Views.Pages;
 
-public class ModsPageView : ReactiveUserControl<ModsPageViewModel>
+public partial class ModsPageView : ReactiveUserControl<ModsPageViewModel>
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.3.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if(loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = NameScopeExtensions.FindNameScope(this);
-        ModsPageRoot = nameScope?.Find<UserControl>("ModsPageRoot");
-    }
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.3.0")]
-    internal UserControl? ModsPageRoot;
     public ModsPageView()
     {
         this.WhenActivated(disposables => { });

@@ -29,13 +29,13 @@ namespace Gml.Launcher.Views.Pages {
 				Margin = new Thickness(0, 3, 8, 3),
 				HorizontalAlignment = HorizontalAlignment.Stretch
 			};
-			button.Bind(Button.CommandProperty, CreateRootCommandBinding("ChangeLanguageCommand"));
+			button.Bind(Button.CommandProperty, CreateRootCommandBinding("SelectLanguageCommand"));
 			// An empty Binding passes the item itself as the command parameter, so the command
 			// learns which language was clicked.
 			button.Bind(Button.CommandParameterProperty, new Binding());
-			// The "dark" class is on exactly when IsActive is false, which is what dims the flag
+			// The "dark" class is on exactly when IsSelected is false, which is what dims the flag
 			// and name of languages not chosen.
-			button.BindClass("dark", new Binding("!IsActive"), null);
+			button.BindClass("dark", new Binding("!IsSelected"), null);
 
 			var content = new StackPanel
 			{
@@ -46,15 +46,15 @@ namespace Gml.Launcher.Views.Pages {
 
 			// The base URI points at this assembly's avares root, so a relative IconPath is
 			// resolved against its embedded assets.
-			var icon = new Svg(new Uri($"avares://{typeof(SettingsPageView).Assembly.GetName().Name}/"));
+			var icon = new Avalonia.Svg.Skia.Svg(new Uri($"avares://{typeof(SettingsPageView).Assembly.GetName().Name}/"));
 			content.Children.Add(icon);
-			icon.Bind(Svg.PathProperty, new Binding("IconPath"));
+			icon.Bind(Avalonia.Svg.Skia.Svg.PathProperty, new Binding("Language.IconPath"));
 			icon.Width = 20;
 			icon.Height = 14;
 
 			var name = new TextBlock();
 			content.Children.Add(name);
-			name.Bind(TextBlock.TextProperty, new Binding("Name"));
+			name.Bind(TextBlock.TextProperty, new Binding("Language.Name"));
 			name.VerticalAlignment = VerticalAlignment.Center;
 			// When the "RusFont" resource is not found, or is not a FontFamily, the name keeps its
 			// inherited font.
@@ -67,7 +67,7 @@ namespace Gml.Launcher.Views.Pages {
 		private Control CreateOptionButton()
 		{
 			var button = new Button();
-			button.Bind(Button.CommandProperty, CreateRootCommandBinding("SelectItemCommand"));
+			button.Bind(Button.CommandProperty, CreateRootCommandBinding("SelectMirrorCommand"));
 			button.Bind(Button.CommandParameterProperty, new Binding());
 			button.Classes.Add("radio");
 			button.BindClass("on", new Binding("IsSelected"), null);
@@ -101,7 +101,7 @@ namespace Gml.Launcher.Views.Pages {
 			var title = new TextBlock();
 			grid.Children.Add(title);
 			Grid.SetColumn(title, 2);
-			title.Bind(TextBlock.TextProperty, new Binding("Title"));
+			title.Bind(TextBlock.TextProperty, new Binding("Name"));
 			title.FontSize = 15;
 			if (this.TryFindResource("VxText", out var text) && text is IBrush textBrush)
 				title.Foreground = textBrush;
@@ -111,7 +111,7 @@ namespace Gml.Launcher.Views.Pages {
 			var subtitle = new TextBlock();
 			grid.Children.Add(subtitle);
 			Grid.SetColumn(subtitle, 3);
-			subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+			subtitle.Bind(TextBlock.TextProperty, new Binding("PingText"));
 			subtitle.FontSize = 15;
 			if (this.TryFindResource("VxGreenText", out var green) && green is IBrush greenBrush)
 				subtitle.Foreground = greenBrush;

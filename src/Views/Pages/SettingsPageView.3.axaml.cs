@@ -8,11 +8,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.ReactiveUI;
-using Gml.Launcher.Core.Helper;
-using Gml.Launcher.Resources.Langs;
 using Gml.Launcher.ViewModels.Pages;
 using Gml.Launcher.Views.Controls;
-using Gml.Notification.Avalonia.Core;
 using ReactiveUI;
 using SkiaSharp;
 using Avalonia.Platform.Storage;
@@ -23,7 +20,7 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
 {
     /// <summary>
     /// Builds one device row; its bindings resolve against the row's DataContext, which must expose
-    /// Title, Subtitle, ActionText and ActionCommand.
+    /// Title, Details, Action and RevokeCommand.
     /// </summary>
     private Control CreateDeviceRow()
     {
@@ -75,7 +72,7 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             Foreground = this.FindResource("VxMuted") as IBrush,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Details"));
         textPanel.Children.Add(subtitle);
 
         var actionButton = new Button3D
@@ -89,18 +86,18 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
         Grid.SetColumn(actionButton, 3);
         // The converter is looked up once here; if the "Upper" resource is missing the cast yields
         // null and the text binds unconverted.
-        actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionText")
+        actionButton.Bind(ContentControl.ContentProperty, new Binding("Action")
         {
             Converter = this.FindResource("Upper") as IValueConverter
         });
-        actionButton.Bind(Button.CommandProperty, new Binding("ActionCommand"));
+        actionButton.Bind(Button.CommandProperty, new Binding("RevokeCommand"));
         grid.Children.Add(actionButton);
 
         return border;
     }
 
     /// <summary>
-    /// Builds one info row bound to Label, Value, ValueBrush and Note on the DataContext.
+    /// Builds one info row bound to Time, Label, Color and Ip on the DataContext.
     /// </summary>
     private Control CreateInfoRow()
     {
@@ -116,7 +113,7 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             Foreground = new ImmutableSolidColorBrush(0xFF6B6C7Bu),
             VerticalAlignment = VerticalAlignment.Center
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Time"));
         grid.Children.Add(label);
 
         var value = new TextBlock
@@ -125,10 +122,10 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(value, 1);
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding("Label"));
         // The value's colour comes from the bound item, so each row can tint its value
         // differently.
-        value.Bind(TextBlock.ForegroundProperty, new Binding("ValueBrush"));
+        value.Bind(TextBlock.ForegroundProperty, new Binding("Color"));
         grid.Children.Add(value);
 
         var note = new TextBlock
@@ -138,7 +135,7 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(note, 2);
-        note.Bind(TextBlock.TextProperty, new Binding("Note"));
+        note.Bind(TextBlock.TextProperty, new Binding("Ip"));
         grid.Children.Add(note);
 
         return grid;

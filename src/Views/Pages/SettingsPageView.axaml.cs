@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,6 +12,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.ReactiveUI;
 using Avalonia.VisualTree;
 using GamerVII.Notification.Avalonia;
+using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels.Pages;
 using Sentry;
 
@@ -21,6 +23,13 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
     public SettingsPageView()
     {
         InitializeComponent();
+        // The rows are built by the Create* helpers when the lists realise them, so their
+        // resource lookups run on the attached page.
+        LanguagesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateLanguagesPanel());
+        LanguagesList.ItemTemplate = new FuncDataTemplate<LanguageOptionItem>((_, _) => CreateLanguageButton());
+        MirrorsList.ItemTemplate = new FuncDataTemplate<MirrorOption>((_, _) => CreateOptionButton());
+        DevicesList.ItemTemplate = new FuncDataTemplate<AccountDeviceItem>((_, _) => CreateDeviceRow());
+        EventsList.ItemTemplate = new FuncDataTemplate<DeviceEventItem>((_, _) => CreateInfoRow());
     }
 
     private async void IntFolder(object? sender, RoutedEventArgs routedEventArgs)

@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -45,7 +46,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         addButton.Click += AddSkinClick;
         // The card's own DataContext is not the page view model, so the binding starts from this
         // view and walks to its DataContext. Not disables the button while IsBusy is true.
-        addButton.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.IsBusy")
+        addButton.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.IsLibraryBusy")
         {
             Source = this,
             Converter = BoolConverters.Not
@@ -114,7 +115,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         {
             Margin = new Thickness(18, 28, 18, 10)
         };
-        preview.Bind(AsyncSkinRenderLoader.SourceProperty, new Binding("SkinUrl"));
+        preview.Bind(AsyncSkinRenderLoader.SourceProperty, new Binding("Url"));
         // No smoothing, so the scaled pixel-art render keeps hard pixel edges.
         RenderOptions.SetBitmapInterpolationMode(preview, BitmapInterpolationMode.None);
         wearButton.Content = preview;
@@ -122,7 +123,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
 
         var gearButton = new Button();
         gearButton.Classes.Add("gear");
-        gearButton.Bind(Button.CommandProperty, new Binding("DataContext.ConfigureSkinCommand") { Source = this });
+        gearButton.Bind(Button.CommandProperty, new Binding("DataContext.EditSkinCommand") { Source = this });
         gearButton.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(gearButton, "Настроить");
         gearButton.Content = new PathIcon

@@ -15,7 +15,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         this.WhenActivated(disposables =>
         {
         });
-        AvaloniaXamlLoader.Load(this);
+        InitializeLayout();
     }
 
     private async Task<string?> PickPngAsync(string title)

@@ -34,8 +34,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
 
         // Item templates are chosen by the item's runtime type. Entries in MySkins/BaseSkins that
         // are neither type get no template from here.
-        DataTemplates.Add(new FuncDataTemplate<AddSkinCard>((_, _) => BuildAddSkinCardTemplate()));
-        DataTemplates.Add(new FuncDataTemplate<SkinCardItem>((_, _) => BuildSkinCardTemplate()));
+        DataTemplates.Add(new FuncDataTemplate<AddSkinCard>((_, _) => BuildAddSkinCard()));
+        DataTemplates.Add(new FuncDataTemplate<SkinCardItem>((_, _) => BuildSkinCard()));
 
         // Base look for skin cards: a 4 px dark border that the "worn" and "add" styles below
         // recolour.
@@ -179,10 +179,10 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         {
             [Grid.ColumnSpanProperty] = 3,
             ActivePage = "skin",
-            [!TopBar.OnlineProperty] = new Binding("Online"),
+            [!TopBar.OnlineProperty] = new Binding("TotalOnline"),
             [!TopBar.HomeCommandProperty] = new Binding("HomeCommand"),
-            [!TopBar.SkinCommandProperty] = new Binding("SkinCommand"),
-            [!TopBar.ScreenshotsCommandProperty] = new Binding("ScreenshotsCommand")
+            [!TopBar.SkinCommandProperty] = new Binding("GoSkinCommand"),
+            [!TopBar.ScreenshotsCommandProperty] = new Binding("GoScreenshotsCommand")
         };
 
         // The sidebar has only a row set, so it takes row 1, column 0, the 300 px column.
@@ -190,12 +190,12 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         {
             [Grid.RowProperty] = 1,
             [!ModesSidebar.ProfilesProperty] = new Binding("Profiles"),
-            [!ModesSidebar.SelectedProfileProperty] = new Binding("SelectedProfile"),
-            [!ModesSidebar.SelectCommandProperty] = new Binding("SelectProfileCommand"),
-            [!ModesSidebar.UserNameProperty] = new Binding("User.Name"),
+            [!ModesSidebar.SelectedProfileProperty] = new Binding("SelectedMode"),
+            [!ModesSidebar.SelectCommandProperty] = new Binding("SelectModeCommand"),
+            [!ModesSidebar.UserNameProperty] = new Binding("LauncherUser.Name"),
             [!ModesSidebar.TextureUrlProperty] = new Binding("TextureUrl"),
             [!ModesSidebar.SparkBalanceProperty] = new Binding("SparkBalance"),
-            [!ModesSidebar.SettingsCommandProperty] = new Binding("SettingsCommand"),
+            [!ModesSidebar.SettingsCommandProperty] = new Binding("GoSettingsCommand"),
             [!ModesSidebar.SwitchAccountCommandProperty] = new Binding("SwitchAccountCommand"),
             [!ModesSidebar.LogoutCommandProperty] = new Binding("LogoutCommand")
         };
@@ -209,7 +209,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             Background = Brush.Parse("#FFDA5076"),
             Child = new MyNativeWebView
             {
-                [!NativeWebView.SourceProperty] = new Binding("SkinViewerUri"),
+                [!NativeWebView.SourceProperty] = new Binding("WebViewUrl"),
                 [!Visual.IsVisibleProperty] = new Binding("!IsEditorOpen"),
                 VerticalAlignment = VerticalAlignment.Stretch,
                 HorizontalAlignment = HorizontalAlignment.Stretch
@@ -239,7 +239,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                             // flag, and the item list below it binds its visibility to that same
                             // flag.
                             Classes = { "group" },
-                            [!ToggleButton.IsCheckedProperty] = new Binding("IsMySkinsExpanded"),
+                            [!ToggleButton.IsCheckedProperty] = new Binding("IsMineOpen"),
                             Content = new StackPanel
                             {
                                 Orientation = Orientation.Horizontal,
@@ -263,7 +263,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("MySkinsCountText"),
+                                        [!TextBlock.TextProperty] = new Binding("SavedCountText"),
                                         FontSize = 18,
                                         Foreground = FindStaticResource("VxMuted") as IBrush
                                     }
@@ -272,14 +272,14 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                         },
                         new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("MySkins"),
-                            [!Visual.IsVisibleProperty] = new Binding("IsMySkinsExpanded"),
-                            ItemsPanel = new FuncTemplate<Panel?>(BuildMySkinsItemsPanel)
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("MineCards"),
+                            [!Visual.IsVisibleProperty] = new Binding("IsMineOpen"),
+                            ItemsPanel = SkinGridPanelTemplate
                         },
                         new ToggleButton
                         {
                             Classes = { "group" },
-                            [!ToggleButton.IsCheckedProperty] = new Binding("IsBaseSkinsExpanded"),
+                            [!ToggleButton.IsCheckedProperty] = new Binding("IsBaseOpen"),
                             Margin = new Thickness(0, 6, 14, 14),
                             Content = new StackPanel
                             {
@@ -306,8 +306,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("BaseSkins"),
-                            [!Visual.IsVisibleProperty] = new Binding("IsBaseSkinsExpanded"),
-                            ItemsPanel = new FuncTemplate<Panel?>(BuildBaseSkinsItemsPanel)
+                            [!Visual.IsVisibleProperty] = new Binding("IsBaseOpen"),
+                            ItemsPanel = SkinGridPanelTemplate
                         }
                     }
                 }
@@ -342,7 +342,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                         // bindings decide which one shows. If neither IsEditingOwnSkin nor
                         // IsEditingBaseSkin is true, the header has no title.
                         Text = "РЕДАКТИРОВАНИЕ СКИНА",
-                        [!Visual.IsVisibleProperty] = new Binding("IsEditingOwnSkin"),
+                        [!Visual.IsVisibleProperty] = new Binding("EditingIsSaved"),
                         FontFamily = FindStaticResource("TenFont") as FontFamily ?? FontFamily.Default,
                         FontSize = 24,
                         Foreground = Brushes.White,
@@ -351,7 +351,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                     new TextBlock
                     {
                         Text = "БАЗОВЫЙ СКИН",
-                        [!Visual.IsVisibleProperty] = new Binding("IsEditingBaseSkin"),
+                        [!Visual.IsVisibleProperty] = new Binding("EditingIsBase"),
                         FontFamily = FindStaticResource("TenFont") as FontFamily ?? FontFamily.Default,
                         FontSize = 24,
                         Foreground = Brushes.White,
@@ -383,7 +383,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         // EditorSkinUrl, not through Image.Source.
         var skinPreview = new Image
         {
-            [!AsyncSkinRenderLoader.SourceProperty] = new Binding("EditorSkinUrl"),
+            [!AsyncSkinRenderLoader.SourceProperty] = new Binding("EditPreviewUrl"),
             Margin = new Thickness(20)
         };
         // Nearest-neighbour scaling keeps the pixel-art skin render sharp when the image is
@@ -420,11 +420,11 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             FontSize = 16,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Content = "ОБЫЧНЫЕ",
-            [!Button.CommandProperty] = new Binding("SetClassicArmsCommand")
+            [!Button.CommandProperty] = new Binding("EditClassicCommand")
         };
         // "dark" marks the option that is not chosen. Classic arms turn dark while IsSlimArms is
         // true, so the selected arm type is the one without the class.
-        classicArmsButton.BindClass("dark", new Binding("IsSlimArms"), null!);
+        classicArmsButton.BindClass("dark", new Binding("EditIsSlim"), null!);
 
         var slimArmsButton = new Button3D
         {
@@ -433,11 +433,11 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             FontSize = 16,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Content = "ТОНКИЕ",
-            [!Button.CommandProperty] = new Binding("SetSlimArmsCommand")
+            [!Button.CommandProperty] = new Binding("EditSlimCommand")
         };
         // The inverse of the classic button: slim arms turn dark when IsSlimArms is false. The two
         // bindings must stay negations of each other, or both or neither will look selected.
-        slimArmsButton.BindClass("dark", new Binding("!IsSlimArms"), null!);
+        slimArmsButton.BindClass("dark", new Binding("!EditIsSlim"), null!);
 
         var uploadCapeButton = new ToggleButton
         {
@@ -508,8 +508,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                                 new ToggleButton
                                 {
                                     Classes = { "cape" },
-                                    [!ToggleButton.IsCheckedProperty] = new Binding("IsCapeHidden") { Mode = BindingMode.OneWay },
-                                    [!Button.CommandProperty] = new Binding("HideCapeCommand"),
+                                    [!ToggleButton.IsCheckedProperty] = new Binding("EditCapeNone") { Mode = BindingMode.OneWay },
+                                    [!Button.CommandProperty] = new Binding("EditCapeNoneCommand"),
                                     Content = new StackPanel
                                     {
                                         Spacing = 6,
@@ -534,8 +534,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                                 {
                                     Classes = { "cape" },
                                     [!Visual.IsVisibleProperty] = new Binding("HasCape"),
-                                    [!ToggleButton.IsCheckedProperty] = new Binding("!IsCapeHidden") { Mode = BindingMode.OneWay },
-                                    [!Button.CommandProperty] = new Binding("ShowCapeCommand"),
+                                    [!ToggleButton.IsCheckedProperty] = new Binding("!EditCapeNone") { Mode = BindingMode.OneWay },
+                                    [!Button.CommandProperty] = new Binding("EditCapeMineCommand"),
                                     [ToolTip.TipProperty] = "Мой плащ",
                                     Content = new StackPanel
                                     {
@@ -571,7 +571,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,10,Auto"),
             Margin = new Thickness(22, 0, 22, 22),
-            [!Visual.IsVisibleProperty] = new Binding("IsEditingOwnSkin"),
+            [!Visual.IsVisibleProperty] = new Binding("EditingIsSaved"),
             Children =
             {
                 new Button3D
@@ -582,7 +582,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                     Height = 52,
                     FontSize = 18,
                     [!Button.CommandProperty] = new Binding("DeleteSkinCommand"),
-                    [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
+                    [!InputElement.IsEnabledProperty] = new Binding("!IsEditorSaving"),
                     Content = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -613,8 +613,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                     Height = 52,
                     FontSize = 18,
                     Content = "СОХРАНИТЬ СКИН",
-                    [!Button.CommandProperty] = new Binding("SaveSkinCommand"),
-                    [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
+                    [!Button.CommandProperty] = new Binding("SaveEditCommand"),
+                    [!InputElement.IsEnabledProperty] = new Binding("!IsEditorSaving")
                 }
             }
         };
@@ -625,7 +625,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,10,Auto"),
             Margin = new Thickness(22, 0, 22, 22),
-            [!Visual.IsVisibleProperty] = new Binding("IsEditingBaseSkin"),
+            [!Visual.IsVisibleProperty] = new Binding("EditingIsBase"),
             Children =
             {
                 new Button3D
@@ -645,8 +645,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                     Height = 52,
                     FontSize = 18,
                     Content = "В МОИ СКИНЫ",
-                    [!Button.CommandProperty] = new Binding("AddToMySkinsCommand"),
-                    [!InputElement.IsEnabledProperty] = new Binding("CanAddToMySkins")
+                    [!Button.CommandProperty] = new Binding("AddEditedToMineCommand"),
+                    [!InputElement.IsEnabledProperty] = new Binding("CanAddSkin")
                 },
                 new Button3D
                 {
@@ -654,8 +654,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                     Height = 52,
                     FontSize = 18,
                     Content = "НАДЕТЬ",
-                    [!Button.CommandProperty] = new Binding("WearSkinCommand"),
-                    [!InputElement.IsEnabledProperty] = new Binding("!IsBusy")
+                    [!Button.CommandProperty] = new Binding("WearEditedCommand"),
+                    [!InputElement.IsEnabledProperty] = new Binding("!IsEditorSaving")
                 }
             }
         };
