@@ -602,7 +602,7 @@ public class ScreenshotsPageViewModel : PageViewModelBase
             var storage = Splat.Locator.Current.GetService<IStorageService>();
             if (storage != null)
                 await storage.SetAsync<ILauncherUser>("UserInfo", null!);
-            _mainViewModel.Router.Navigate.Execute(new LoginPageViewModel(_mainViewModel, new Subject<bool>()));
+            _mainViewModel.Router.Navigate.Execute(new LoginPageViewModel(_mainViewModel, _mainViewModel.OnClosed));
         });
 
     /// <summary>

@@ -908,7 +908,7 @@ public class SettingsPageViewModel : PageViewModelBase
                 await storageService.SetAsync<ILauncherUser?>("UserInfo", null);
             }
 
-            MainViewModel.Router.Navigate.Execute(new LoginPageViewModel(this.MainViewModel, new Subject<bool>()))
+            MainViewModel.Router.Navigate.Execute(new LoginPageViewModel(this.MainViewModel, this.MainViewModel.OnClosed))
                 .Subscribe(_ => { }, exception => LogNavigationFailure("login", exception));
         });
     }

@@ -523,7 +523,7 @@ public class SkinPageViewModel : PageViewModelBase
             }
 
             _mainViewModel.Router.Navigate.Execute(
-                new LoginPageViewModel(_mainViewModel, new Subject<bool>()))
+                new LoginPageViewModel(_mainViewModel, _mainViewModel.OnClosed))
                 .Subscribe(
                     _ => { },
                     exception => LogNavigationFailure("login", exception));
