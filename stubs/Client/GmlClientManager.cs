@@ -36,7 +36,7 @@ public class GmlClientManager(string? installationDirectory = null) : IGmlClient
     private readonly List<Process> _games = [];
 
     public string InstallationDirectory { get; private set; } = Path.GetFullPath(installationDirectory
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Tordeza"));
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Tordeza"));
 
     public void ChangeInstallationFolder(string folder)
     {

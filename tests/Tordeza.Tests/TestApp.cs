@@ -16,7 +16,10 @@ public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp()
     {
-        Environment.SetEnvironmentVariable("TORDEZA_DATA", Path.Combine(Path.GetTempPath(), "tordeza-tests-" + Environment.ProcessId));
+        var data = Path.Combine(Path.GetTempPath(), "tordeza-tests-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("TORDEZA_DATA", data);
+        // The client library's default installation folder lies under the user's config folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(data, "config"));
         var server = StandInServer.Start();
         Environment.SetEnvironmentVariable("TORDEZA_ORIGIN", server);
         Environment.SetEnvironmentVariable("TORDEZA_API", server);

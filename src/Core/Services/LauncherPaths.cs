@@ -11,5 +11,5 @@ public static class LauncherPaths
     public static string DataDirectory =>
         Environment.GetEnvironmentVariable("TORDEZA_DATA") is { Length: > 0 } dir
             ? dir
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TordezaLauncher");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TordezaLauncher");
 }

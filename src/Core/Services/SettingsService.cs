@@ -24,9 +24,11 @@ public class SettingsService : ISettingsService
         return await _storage.GetAsync<SettingsInfo>(Key) ?? new SettingsInfo(900, 600, false, true, 1024, null);
     }
 
-    public Task UpdateSettingsAsync(SettingsInfo settings)
+    public async Task UpdateSettingsAsync(SettingsInfo settings)
     {
-        return _storage.SetAsync(Key, settings);
+        // The settings page rebuilds SettingsInfo from its own fields; the folder, set apart, stays.
+        settings.InstallationDirectory ??= (await GetSettings()).InstallationDirectory;
+        await _storage.SetAsync(Key, settings);
     }
 
     public async void UpdateInstallationDirectory(string? directory)

@@ -121,9 +121,11 @@ public class LoginPageViewModel : PageViewModelBase, IActivatableViewModel
         await Run("Проверяем сохранённую сессию…", async ct =>
         {
             var user = await _manager.CheckSession(account.User, ct);
-            return user != null
-                ? new AuthResult { User = user }
-                : new AuthResult { Error = Resources.InvalidSession };
+            if (user != null)
+                return new AuthResult { User = user };
+            // An ended session leaves the account's name in the form for a sign-in with its password.
+            Login = account.Login;
+            return new AuthResult { Error = Resources.InvalidSession };
         });
     }
 

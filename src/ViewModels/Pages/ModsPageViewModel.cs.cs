@@ -119,7 +119,7 @@ public class ModsPageViewModel : PageViewModelBase
         SearchCommand = ReactiveCommand.CreateFromTask(SearchModrinthAsync);
         InstallModCommand = ReactiveCommand.CreateFromTask<ModrinthProject>(InstallModAsync);
         RemoveModCommand = ReactiveCommand.Create<LocalModInfo>(RemoveMod);
-        HomeCommand = ReactiveCommand.Create(() => { MainViewModel.Router.Navigate.Execute(OverviewViewModel); });
+        HomeCommand = ReactiveCommand.Create(() => { MainViewModel.Router.Navigate.Execute(OverviewViewModel).Subscribe(); });
 
         // This throws InvalidCastException unless the screen is the main window view model.
         MainViewModel = (MainWindowViewModel)screen;
@@ -157,6 +157,8 @@ public class ModsPageViewModel : PageViewModelBase
         {
             return;
         }
+
+        HasNoResults = false;
 
         // A blocked query is stopped before any request is made. Results that do come back are
         // filtered again per project below.
@@ -210,6 +212,7 @@ public class ModsPageViewModel : PageViewModelBase
                     // change.
                     SearchResults = new ObservableCollection<ModrinthProject>(safe);
                     HasSearchResults = SearchResults.Count > 0;
+                    HasNoResults = !HasSearchResults;
                     SearchError = "";
                 });
             }
@@ -510,6 +513,7 @@ public class ModsPageViewModel : PageViewModelBase
             .Select(Path.GetFileNameWithoutExtension)
             .Where(name => name != null
                            && !name.Contains("-optional-mod")
+                           && !name.StartsWith("client_mod_")
                            && !optionalNames.Contains(name))
             .OrderBy(static name => name, StringComparer.OrdinalIgnoreCase)
             .Select(static name => name!)

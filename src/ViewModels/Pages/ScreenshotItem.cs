@@ -14,6 +14,8 @@ public class ScreenshotItem : ReactiveObject
     public DateTime CreatedAt { get; set; }
     public string CreatedDateText { get; set; } = "";
     public string SizeText { get; set; } = "";
+    public string Time => CreatedAt.ToString("HH:mm");
+    [Reactive] public string Resolution { get; set; } = "";
     [Reactive] public Bitmap? Thumbnail { get; set; }
 }
 

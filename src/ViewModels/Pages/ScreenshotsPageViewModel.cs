@@ -216,6 +216,19 @@ public class ScreenshotsPageViewModel : PageViewModelBase
 
         // The balance request runs without being awaited. Any failure leaves the balance at 0.
         _ = LoadHeaderBalanceAsync();
+        _ = LoadOnlineAsync();
+    }
+
+    private async Task LoadOnlineAsync()
+    {
+        try
+        {
+            var response = await _manager.GetProfiles(LauncherUser.AccessToken);
+            TotalOnline = response.Data?.Sum(profile => profile.Servers?.Where(server => server.IsOnline).Sum(server => server.Online) ?? 0) ?? 0;
+        }
+        catch (Exception)
+        {
+        }
     }
 
     private async Task LoadHeaderBalanceAsync()
@@ -410,6 +423,7 @@ public class ScreenshotsPageViewModel : PageViewModelBase
         {
             using var stream = File.OpenRead(item.FilePath);
             ViewerBitmap = new Bitmap(stream);
+            item.Resolution = $"{ViewerBitmap.PixelSize.Width}×{ViewerBitmap.PixelSize.Height}";
             IsViewerOpen = true;
         }
         catch (Exception)

@@ -593,10 +593,10 @@ public class SettingsPageViewModel : PageViewModelBase
             .ObserveOn(RxApp.TaskpoolScheduler)
             .Subscribe(SaveSettings);
 
-        // Skip(2) drops the initial null and the language that UpdateSettings assigns during load.
-        // Only a later pick by the user reaches ChangeLanguage, which restarts the launcher.
+        // Skip(1) drops the initial null; the Where drops the saved language UpdateSettings assigns
+        // during load (none when nothing is saved). Only a user's pick reaches ChangeLanguage.
         this.WhenAnyValue(x => x.SelectedLanguage)
-            .Skip(2)
+            .Skip(1).Where(language => language?.Language.Culture.Name != Settings?.LanguageCode)
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(ChangeLanguage);
 

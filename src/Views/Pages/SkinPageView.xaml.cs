@@ -216,6 +216,42 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             }
         };
 
+        // The account's model type under the preview; "dark" marks the option not chosen, as in the
+        // editor's arm type.
+        var classicModelButton = new Button3D
+        {
+            Height = 46,
+            FontSize = 16,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Content = "ОБЫЧНАЯ",
+            [!Button.CommandProperty] = new Binding("SelectClassicModelCommand")
+        };
+        classicModelButton.BindClass("dark", new Binding("IsSlimModel"), null!);
+        var slimModelButton = new Button3D
+        {
+            [Grid.ColumnProperty] = 2,
+            Height = 46,
+            FontSize = 16,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Content = "ТОНКАЯ",
+            [!Button.CommandProperty] = new Binding("SelectSlimModelCommand")
+        };
+        slimModelButton.BindClass("dark", new Binding("!IsSlimModel"), null!);
+        var previewColumn = new DockPanel
+        {
+            Children =
+            {
+                new Grid
+                {
+                    [DockPanel.DockProperty] = Dock.Bottom,
+                    ColumnDefinitions = new ColumnDefinitions("*,8,*"),
+                    Margin = new Thickness(0, 10, 0, 0),
+                    Children = { classicModelButton, slimModelButton }
+                },
+                skinViewer
+            }
+        };
+
         // Column 2 of the content grid, the star column. Vertical scrolling only, so the cards
         // wrap to the available width.
         var skinsList = new Border
@@ -323,7 +359,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             ColumnDefinitions = new ColumnDefinitions("380,20,*"),
             Margin = new Thickness(20),
             Background = FindStaticResource("VxBg") as IBrush,
-            Children = { skinViewer, skinsList }
+            Children = { previewColumn, skinsList }
         };
 
         var editorHeader = new Border
