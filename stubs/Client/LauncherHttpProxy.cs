@@ -3,6 +3,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace Gml.Client.Helpers;
@@ -12,7 +14,14 @@ public static class LauncherHttpProxy
     private static readonly SwitchableProxy Proxy = new();
 
     /// <summary>The HTTP client the client library uses; it follows the current proxy choice.</summary>
-    internal static HttpClient CreateHttpClient() => new(new SocketsHttpHandler { Proxy = Proxy, UseProxy = true });
+    internal static HttpClient CreateHttpClient()
+    {
+        var client = new HttpClient(new SocketsHttpHandler { Proxy = Proxy, UseProxy = true });
+        // The site names the launcher's sessions from this agent on its devices list.
+        client.DefaultRequestHeaders.UserAgent.TryParseAdd(
+            $"GML-Launcher/{Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3)} ({RuntimeInformation.OSDescription})");
+        return client;
+    }
 
     public static HttpClient CreateDirectHttpClient(TimeSpan timeout) =>
         new(new SocketsHttpHandler { UseProxy = false }) { Timeout = timeout };

@@ -1,12 +1,15 @@
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Gml.Client;
 using Gml.Launcher;
+using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
 using Gml.Launcher.Views;
 using Gml.Launcher.Views.Pages;
 using Avalonia.LogicalTree;
 using Gml.Launcher.Views.SplashScreen;
+using Splat;
 
 namespace Tordeza.Tests;
 
@@ -15,6 +18,7 @@ public class StartupTests
     [AvaloniaFact]
     public async Task Starts_with_the_splash_then_shows_the_main_window_on_the_login_page()
     {
+        await Locator.Current.GetService<IStorageService>()!.SetAsync<AuthUser>("UserInfo", null);
         var desktop = new ClassicDesktopStyleApplicationLifetime();
         var start = App.StartAsync(desktop);
         Assert.IsType<SplashScreen>(desktop.MainWindow);

@@ -1,6 +1,8 @@
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Gml.Client.Interfaces;
 using Sentry;
@@ -17,7 +19,8 @@ public static class AccountDeviceService
     {
         var request = new HttpRequestMessage(method, url);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-        request.Headers.UserAgent.TryParseAdd($"TordezaLauncher/1.0 ({Environment.OSVersion.Platform}; {Environment.MachineName})");
+        // The site names the launcher's sessions from this agent on the devices list.
+        request.Headers.UserAgent.TryParseAdd($"GML-Launcher/{Assembly.GetExecutingAssembly().GetName().Version?.ToString(3)} ({RuntimeInformation.OSDescription})");
         return Task.FromResult(request);
     }
 

@@ -43,6 +43,8 @@ public static class SystemToasts
         var toast = new SystemToastWindow(spec);
         Open.Add(toast);
         toast.Opened += (_, _) => Restack();
+        // On X11 the height that fits the content arrives after Opened.
+        toast.SizeChanged += (_, _) => Restack();
         toast.Show();
     }
 
