@@ -23,7 +23,7 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        RegisterServices();
+        RegisterLauncherServices();
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             _ = StartAsync(desktop);
 
@@ -33,7 +33,7 @@ public partial class App : Application
     /// <summary>
     /// Pages resolve these lazily, so they are registered before any page exists.
     /// </summary>
-    public static void RegisterServices()
+    private static void RegisterLauncherServices()
     {
         var storage = new StorageService();
         var settings = new SettingsService(storage);

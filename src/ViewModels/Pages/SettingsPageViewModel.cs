@@ -728,7 +728,7 @@ public class SettingsPageViewModel : PageViewModelBase
         set
         {
             // Only digits are kept, so "1 280px" becomes 1280. Empty or overflowing input falls
-            // back to 600 here.
+            // back to the default width, 900.
             var str = new string(value.Where(char.IsDigit).ToArray());
             if (int.TryParse(str, out var val))
             {
@@ -736,7 +736,7 @@ public class SettingsPageViewModel : PageViewModelBase
                 return;
             }
 
-            this.RaiseAndSetIfChanged(ref _windowWidth, 600);
+            this.RaiseAndSetIfChanged(ref _windowWidth, 900);
         }
     }
 
@@ -745,7 +745,7 @@ public class SettingsPageViewModel : PageViewModelBase
         get => _windowHeight.ToString();
         set
         {
-            // Same digit filter as WindowWidth, but an unparsable value falls back to 900.
+            // Same digit filter as WindowWidth; an unparsable value falls back to the default height, 600.
             var str = new string(value.Where(char.IsDigit).ToArray());
             if (int.TryParse(str, out var val))
             {
@@ -753,7 +753,7 @@ public class SettingsPageViewModel : PageViewModelBase
                 return;
             }
 
-            this.RaiseAndSetIfChanged(ref _windowHeight, 900);
+            this.RaiseAndSetIfChanged(ref _windowHeight, 600);
         }
     }
 
@@ -985,8 +985,9 @@ public class SettingsPageViewModel : PageViewModelBase
         }
 
         // The directory is stored even when it is null. The client manager is only told about a
-        // non-null folder.
+        // non-null folder. The disk figures then describe the new folder.
         _settingsService.UpdateInstallationDirectory(this.InstallationFolder);
+        _ = LoadDiskAsync();
     }
 
     private void UpdateSettings(SettingsInfo settings)
