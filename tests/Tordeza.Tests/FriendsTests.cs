@@ -162,7 +162,7 @@ public class FriendsTests
         await Ui.WaitFor(() => vm.LauncherFriends.FirstOrDefault()?.HasIncomingInvite == true);
         await Run(vm.AcceptInviteCommand, vm.LauncherFriends[0]);
 
-        Assert.True(home.IsGameRunning);
+        await Ui.WaitFor(() => home.IsGameRunning, 30);
         home.MainViewModel.GameProcess!.Kill();
         Assert.Equal("Industrial", home.SelectedMode!.Name);
         var outgoing = (await Send(friend, HttpMethod.Get)).GetProperty("friends")[0].GetProperty("outgoingInvite");
