@@ -28,7 +28,7 @@ public class ScreenshotsTests
         }
 
         var page = new ScreenshotsPageViewModel(home.MainViewModel, home.User, new GmlClientManager(root), home.LocalizationService, home.SettingsService);
-        await Ui.WaitFor(() => page.TotalScreenshotsCount == dates.Length);
+        await Ui.WaitFor(() => page.Groups.Sum(group => group.Items.Count) == dates.Length);
         return page;
     }
 
