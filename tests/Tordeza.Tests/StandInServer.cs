@@ -27,7 +27,6 @@ public static class StandInServer
             RedirectStandardOutput = true,
             RedirectStandardError = true
         })!;
-        _process.OutputDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => _process.Kill(true);

@@ -173,7 +173,7 @@ public class LoginPageViewModel : PageViewModelBase, IActivatableViewModel
     private async Task OnAuthorized(AuthUser user)
     {
         await _storage.SetAsync<ILauncherUser>("UserInfo", user);
-        var saved = await _storage.GetAsync<List<AuthUser>>(SavedAccountsKey) ?? new List<AuthUser>();
+        var saved = await ReadSavedAccounts();
         saved.RemoveAll(u => u.Name == user.Name);
         saved.Insert(0, user);
         await _storage.SetAsync(SavedAccountsKey, saved);
@@ -182,9 +182,14 @@ public class LoginPageViewModel : PageViewModelBase, IActivatableViewModel
             .Subscribe(_ => { }, exception => Program.WriteStartupLog($"Navigation to overview failed: {exception}"));
     }
 
+    private async Task<List<AuthUser>> ReadSavedAccounts()
+    {
+        return await _storage.GetAsync<List<AuthUser>>(SavedAccountsKey) ?? new List<AuthUser>();
+    }
+
     private async Task LoadSavedAccounts()
     {
-        var saved = await _storage.GetAsync<List<AuthUser>>(SavedAccountsKey) ?? new List<AuthUser>();
+        var saved = await ReadSavedAccounts();
         SavedAccounts = saved
             .Select(u => new SavedAccountItem(u, $"{TordezaSite.Origin}/api/launcher/skin/{Uri.EscapeDataString(u.Name)}"))
             .ToArray();
@@ -192,7 +197,7 @@ public class LoginPageViewModel : PageViewModelBase, IActivatableViewModel
 
     private async Task RemoveSavedAccount(SavedAccountItem account)
     {
-        var saved = await _storage.GetAsync<List<AuthUser>>(SavedAccountsKey) ?? new List<AuthUser>();
+        var saved = await ReadSavedAccounts();
         saved.RemoveAll(u => u.Name == account.Login);
         await _storage.SetAsync(SavedAccountsKey, saved);
         SavedAccounts = SavedAccounts.Where(a => a != account).ToArray();
