@@ -66,17 +66,7 @@ public partial class App : Application
             available = await manager.IsServerAvailable();
         }
 
-        if (available)
-        {
-            state.IsIndeterminate = false;
-            state.Message = Assets.Resources.Resources.CheckUpdates;
-            for (var progress = 0; progress <= 100; progress += 25)
-            {
-                state.Progress = progress;
-                await Task.Delay(60);
-            }
-        }
-        else
+        if (!available)
         {
             state.HasError = true;
             state.Message = Assets.Resources.Resources.BackendOffline;

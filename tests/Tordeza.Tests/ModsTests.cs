@@ -24,13 +24,17 @@ public class ModsTests
     }
 
     [AvaloniaFact]
-    public async Task Jars_split_into_required_and_optional_by_the_servers_list_and_own_installs()
+    public async Task Jars_split_into_required_and_optional_by_the_servers_list_and_own_installs_and_known_ones_get_icons()
     {
-        var (_, page, mods) = await OpenModsPage("core.jar", "minimap.jar", "client_mod_lithium-1.2.0-mc1.20.1.jar");
+        var (_, page, mods) = await OpenModsPage("core.jar", "sodium-fabric.jar", "minimap.jar", "client_mod_lithium-1.2.0-mc1.20.1.jar");
         try
         {
-            Assert.Equal(["core"], page.ServerMods.Select(m => m.DisplayName));
+            Assert.Equal(["core", "sodium-fabric"], page.ServerMods.Select(m => m.DisplayName));
             Assert.Equal(["client_mod_lithium-1.2.0-mc1.20.1", "minimap"], page.ClientMods.Select(m => m.DisplayName));
+            // Icons are fetched in list order, so "core" was searched before "lithium".
+            await Ui.WaitFor(() => page.ClientMods[0].IconUrl?.EndsWith("/modrinth/icons/lithium.png") == true);
+            Assert.EndsWith("/modrinth/icons/sodium.png", page.ServerMods[1].IconUrl);
+            Assert.Null(page.ServerMods[0].IconUrl);
         }
         finally { Directory.Delete(mods, true); }
     }

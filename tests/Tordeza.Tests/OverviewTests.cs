@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using Gml.Client.Interfaces;
+using Gml.Launcher.Assets.Resources;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels.Pages;
@@ -78,6 +79,33 @@ public class OverviewTests
         home.PlayAnywayCommand.Execute(null);
         await Ui.WaitFor(() => home.IsGameRunning, 30);
         Assert.Contains("-Xmx1024M", await GameArguments(home.MainViewModel.GameProcess!));
+    }
+
+    [AvaloniaFact]
+    public async Task With_the_disk_warning_on_a_full_drive_stops_play_and_with_it_off_play_goes_on()
+    {
+        var manager = Locator.Current.GetService<IGmlClientManager>()!;
+        var folder = manager.InstallationDirectory;
+        var home = await HomeWithRam(8192);
+        var messages = home.MainViewModel.Manager.Messages;
+        // procfs reports no free space, and nothing can be written there.
+        manager.ChangeInstallationFolder("/proc");
+        try
+        {
+            LauncherPrefs.DiskWarning = true;
+            home.PlayCommand.Execute(null);
+            await Ui.WaitFor(() => messages.Any(m => m.Message == Resources.IsDiskFull));
+
+            LauncherPrefs.DiskWarning = false;
+            home.PlayCommand.Execute(null);
+            await Ui.WaitFor(() => messages.Any(m => m.Message != Resources.IsDiskFull));
+            Assert.Null(home.MainViewModel.GameProcess);
+        }
+        finally
+        {
+            manager.ChangeInstallationFolder(folder);
+            LauncherPrefs.DiskWarning = true;
+        }
     }
 
     [AvaloniaFact]

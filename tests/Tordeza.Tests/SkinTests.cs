@@ -30,7 +30,10 @@ public class SkinTests
         home.GoSkinCommand.Execute(null);
         await Ui.WaitFor(() => home.MainViewModel.Router.NavigationStack.LastOrDefault() is SkinPageViewModel);
         var page = (SkinPageViewModel)home.MainViewModel.Router.NavigationStack.Last();
-        await Ui.WaitFor(() => page.SavedCountText != "");
+        // Both loads read the model type; the header's, which sets the balance, schedules its own
+        // for the UI thread, and a late one would undo a toggle the test makes.
+        await Ui.WaitFor(() => page.SavedCountText != "" && page.SparkBalance > 0);
+        await Task.Delay(50);
         return page;
     }
 

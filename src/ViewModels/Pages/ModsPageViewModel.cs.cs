@@ -392,8 +392,11 @@ public class ModsPageViewModel : PageViewModelBase
                 try
                 {
                     // Нормализуем название мода для поиска
-                    // Берем первое слово до "-" или "_" (например: "lithium-fabric" -> "lithium")
-                    var searchTerm = mod.DisplayName.Split('-', '_')[0];
+                    // Берем первое слово до "-" или "_" после префикса "client_mod_"
+                    // (например: "client_mod_lithium-fabric" -> "lithium")
+                    var searchTerm = (mod.DisplayName.StartsWith("client_mod_")
+                        ? mod.DisplayName["client_mod_".Length..]
+                        : mod.DisplayName).Split('-', '_')[0];
                     if (string.IsNullOrWhiteSpace(searchTerm)) continue;
 
                     // The term is not URI-escaped, and only the top hit's icon is used.
@@ -488,6 +491,7 @@ public class ModsPageViewModel : PageViewModelBase
             HasClientMods = ClientMods.Count > 0;
             NoClientMods = !HasClientMods;
         });
+        _ = FetchModIconsAsync(mods);
     }
 
     private HashSet<string> GetInstalledModFileNames()

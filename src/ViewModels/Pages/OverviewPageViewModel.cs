@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -219,6 +220,15 @@ public class OverviewPageViewModel : PageViewModelBase
             var response = await GmlManager.GetProfileInfo(info);
             if (response.Data == null)
                 throw new InvalidOperationException(response.Message ?? Resources.GameProfileError);
+            // The installation folder's own drive must hold every file the profile lists.
+            if (LauncherPrefs.DiskWarning && new DriveInfo(Directory.CreateDirectory(GmlManager.InstallationDirectory).FullName)
+                    .AvailableFreeSpace < response.Data.Files.Sum(file => file.Size))
+            {
+                LaunchStatus = Resources.OverviewNotRunning;
+                ShowError(Resources.Error, Resources.IsDiskFull);
+                return;
+            }
+
             await GmlManager.DownloadProfileFiles(response.Data, new Progress<double>(value => DownloadProgress = value));
 
             LaunchStatus = Resources.Launching;

@@ -669,8 +669,8 @@ public class SettingsPageViewModel : PageViewModelBase
         ResetSettingsCommand = ReactiveCommand.Create(ResetSettings);
         OpenSiteCommand = ReactiveCommand.Create(() => OpenUrl(TordezaSite.Origin));
         OpenDiscordCommand = ReactiveCommand.Create(() => OpenUrl("https://discord.gg/example"));
-        // При смене значения или объёма RAM — пересобрать пресеты и подписи
-        this.WhenAnyValue(x => x.RamValue, x => x.MaxRamValue)
+        // При смене значения, режима или объёма RAM — пересобрать пресеты и подписи
+        this.WhenAnyValue(x => x.RamValue, x => x.MaxRamValue, x => x.DynamicRamValue)
             .Subscribe(_ => UpdateRamPresets());
         // WhenAnyValue emits the value just read from LauncherPrefs first, so Skip(1) keeps it
         // from being written back unchanged. The same applies to the next two lines.

@@ -84,6 +84,9 @@ public partial class SystemToastWindow : Window
         // action does not also raise the launcher.
         if (e.Source is Visual source && (source is Button || source.FindAncestorOfType<Button>() != null))
             return;
+        // The press captured the pointer; the toast closes before the release that would free it,
+        // and a capture left on a closed window swallows the launcher's next press.
+        e.Pointer.Capture(null);
         SystemToasts.ShowLauncher();
         SystemToasts.Dismiss(this);
     }
