@@ -3,6 +3,7 @@ using System.Reactive.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Gml.Launcher.Core.Converters;
 using Gml.Launcher.Core.Services;
@@ -129,6 +130,40 @@ public class SkinTests
 
         await Ui.WaitFor(() => Shown(page, "Скин должен быть PNG 64×64 или 64×32"));
         Assert.Equal(count, page.SavedSkins.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task The_page_loads_the_online_count_on_the_ui_thread()
+    {
+        var home = await LoginTests.SignIn("player", "player123");
+        home.GoSkinCommand.Execute(null);
+        await Ui.WaitFor(() => home.MainViewModel.Router.NavigationStack.LastOrDefault() is SkinPageViewModel);
+        var page = (SkinPageViewModel)home.MainViewModel.Router.NavigationStack.Last();
+        var offThread = new List<string?>();
+        page.PropertyChanged += (_, e) => { if (!Dispatcher.UIThread.CheckAccess()) lock (offThread) offThread.Add(e.PropertyName); };
+
+        // The library's load is waited for too, so none of the page's work outlives the test.
+        await Ui.WaitFor(() => page.TotalOnline == 17 && page.SavedCountText != "" && page.SparkBalance > 0);
+        Assert.DoesNotContain(nameof(page.TotalOnline), offThread);
+    }
+
+    [AvaloniaFact]
+    public async Task A_locked_file_or_a_texture_that_fails_to_download_shows_the_error_and_keeps_the_page()
+    {
+        var page = await OpenSkins(await LoginTests.SignIn("friend", "friend123"));
+        var count = page.SavedSkins.Count;
+        var file = SkinFile();
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Run(page.AddSkinCommand, file);
+        await Ui.WaitFor(() => page.MainViewModel.Manager.Messages.Any(m => m.Message!.Contains(file)));
+        Assert.Equal(count, page.SavedSkins.Count);
+
+        var worn = await Http.GetByteArrayAsync($"{StandInServer.Address}/api/launcher/skin/friend");
+        page.EditSkinCommand.Execute(new SkinCardItem { Id = "steve", IsBase = true, Url = StandInServer.Address + "/skins/base/removed.png" });
+        await Run(page.WearEditedCommand);
+        await Ui.WaitFor(() => page.MainViewModel.Manager.Messages.Any(m => m.Message!.Contains("404")));
+        Assert.True(page.IsEditorOpen);
+        Assert.Equal(worn, await Http.GetByteArrayAsync($"{StandInServer.Address}/api/launcher/skin/friend"));
     }
 
     [AvaloniaFact]

@@ -35,12 +35,12 @@ public abstract class SkinViewer
         Rectangle cropRectBase = new Rectangle(8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor);
         Rectangle cropRectOverlay = new Rectangle(40 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor);
 
-        Image croppedBase = inputImage.Clone(ctx => ctx.Crop(cropRectBase));
-        Image croppedOverlay = inputImage.Clone(ctx => ctx.Crop(cropRectOverlay));
+        using Image croppedBase = inputImage.Clone(ctx => ctx.Crop(cropRectBase));
+        using Image croppedOverlay = inputImage.Clone(ctx => ctx.Crop(cropRectOverlay));
 
         // The canvas takes its size from the base crop; the overlay crop has the same size, so
         // both fit at the origin.
-        Image<Rgba32> combinedImage = new Image<Rgba32>(croppedBase.Width, croppedBase.Height);
+        using Image<Rgba32> combinedImage = new Image<Rgba32>(croppedBase.Width, croppedBase.Height);
 
         combinedImage.Mutate(ctx =>
         {
@@ -93,19 +93,19 @@ public abstract class SkinViewer
         Rectangle cropRectRightArm = new Rectangle(36 * scaleFactor, 52 * scaleFactor, 4 * scaleFactor, 12 * scaleFactor);
         Rectangle cropRectSecondLayerHead = new Rectangle(40 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor);
 
-        Image croppedHead = inputImage.Clone(ctx => ctx.Crop(cropRectHead));
-        Image croppedBody = inputImage.Clone(ctx => ctx.Crop(cropRectBody));
-        Image croppedLeftLeg = inputImage.Clone(ctx => ctx.Crop(cropRectLeftLeg));
-        Image croppedLeftArm = inputImage.Clone(ctx => ctx.Crop(cropRectLeftArm));
+        using Image croppedHead = inputImage.Clone(ctx => ctx.Crop(cropRectHead));
+        using Image croppedBody = inputImage.Clone(ctx => ctx.Crop(cropRectBody));
+        using Image croppedLeftLeg = inputImage.Clone(ctx => ctx.Crop(cropRectLeftLeg));
+        using Image croppedLeftArm = inputImage.Clone(ctx => ctx.Crop(cropRectLeftArm));
         // Skins whose height in skin units is at least 64 carry their own right-limb textures;
         // shorter ones have none, so the left limb is mirrored instead.
-        Image croppedRightLeg = isBigHat
+        using Image croppedRightLeg = isBigHat
             ? inputImage.Clone(ctx => ctx.Crop(cropRectRightLeg))
             : croppedLeftLeg.Clone(x => x.Flip(FlipMode.Horizontal));
-        Image croppedRightArm = isBigHat
+        using Image croppedRightArm = isBigHat
             ? inputImage.Clone(ctx => ctx.Crop(cropRectRightArm))
             : croppedLeftArm.Clone(x => x.Flip(FlipMode.Horizontal));
-        Image croppedSecondLayerHead = inputImage.Clone(ctx => ctx.Crop(cropRectSecondLayerHead));
+        using Image croppedSecondLayerHead = inputImage.Clone(ctx => ctx.Crop(cropRectSecondLayerHead));
 
         // Combine images
         int totalWidth = croppedLeftArm.Width * 2 + croppedBody.Width;
@@ -297,14 +297,17 @@ public abstract class SkinViewer
     /// </summary>
     private static MemoryStream ResizeImage(int size, Image inputImage, Image croppedImage)
     {
-        // Unlike the guarded paths, a scale of 0 reaches Resize here with zero width and height.
+        // As on the other paths, a scale of 0 keeps the crop at its own size.
         if (size != croppedImage.Width)
         {
             int scaleSize = GetScaleSize(size, croppedImage.Width);
-            croppedImage = croppedImage.Clone(ctx => ctx.Resize(
-                croppedImage.Width * scaleSize,
-                croppedImage.Height * scaleSize,
-                KnownResamplers.Box));
+            if (scaleSize != 0)
+            {
+                croppedImage = croppedImage.Clone(ctx => ctx.Resize(
+                    croppedImage.Width * scaleSize,
+                    croppedImage.Height * scaleSize,
+                    KnownResamplers.Box));
+            }
         }
 
         using MemoryStream memoryStream = new MemoryStream();

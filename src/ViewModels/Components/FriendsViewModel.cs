@@ -607,8 +607,9 @@ public class FriendsViewModel : ReactiveObject
 
             _knownInviteIds.Add(inviteId);
             // Marks this friendship so the presence pass does not also show an online alert for
-            // the same friend.
-            _suppressOnlineNotificationFor.Add(friend.FriendshipId);
+            // the same friend; one already known online has no alert left to suppress.
+            if (!_knownOnlineFriendIds.Contains(friend.FriendshipId))
+                _suppressOnlineNotificationFor.Add(friend.FriendshipId);
             ShowInviteNotification(friend);
         }
 

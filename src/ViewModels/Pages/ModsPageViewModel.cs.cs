@@ -327,7 +327,12 @@ public class ModsPageViewModel : PageViewModelBase
             if (File.Exists(disabled)) File.Delete(disabled);
             RefreshInstalledMods();
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            // The mod stays on the disk: the user is told, and the list shows what is left.
+            ShowError("Ошибка", $"Не удалось удалить мод: {ex.Message}");
+            RefreshInstalledMods();
+        }
     }
 
 

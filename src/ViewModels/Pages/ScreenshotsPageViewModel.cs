@@ -318,7 +318,8 @@ public class ScreenshotsPageViewModel : PageViewModelBase
 
     private void LoadScreenshots()
     {
-        IsLoading = true;
+        // The first load runs on the task pool, so the bound flag is set on the main thread.
+        Scheduler.Schedule(RxApp.MainThreadScheduler, () => { IsLoading = true; });
 
         try
         {
@@ -413,7 +414,7 @@ public class ScreenshotsPageViewModel : PageViewModelBase
         }
 
         // Each time an image is opened, zoom and rotation are reset. The bitmap that was shown
-        // before is replaced without being disposed here.
+        // before is disposed once the new one has replaced it.
         SelectedScreenshot = item;
         ZoomFactor = 1.0;
         ZoomPercentText = "100%";
@@ -422,7 +423,9 @@ public class ScreenshotsPageViewModel : PageViewModelBase
         try
         {
             using var stream = File.OpenRead(item.FilePath);
+            var previous = ViewerBitmap;
             ViewerBitmap = new Bitmap(stream);
+            previous?.Dispose();
             item.Resolution = $"{ViewerBitmap.PixelSize.Width}×{ViewerBitmap.PixelSize.Height}";
             IsViewerOpen = true;
         }

@@ -146,9 +146,9 @@ public class SkinPageViewModel : PageViewModelBase
         GoScreenshotsCommand = ReactiveCommand.Create(OpenScreenshotsPage);
 
         SaveChangesCommand = ReactiveCommand.CreateFromTask(SaveChangesAsync);
-        // Textures load on the task pool so the constructor returns without waiting on the
-        // network.
-        Scheduler.Schedule(RxApp.TaskpoolScheduler, LoadData);
+        // Textures load from the main thread: the network calls are awaited, so the constructor
+        // returns without waiting on them, and the bound properties change on the UI thread.
+        Scheduler.Schedule(RxApp.MainThreadScheduler, LoadData);
         _ = LoadHeaderBalanceAsync();
         SelectModeCommand = CreateSelectModeCommand(() => HomeCommand);
         InitLibrary();
@@ -185,13 +185,14 @@ public class SkinPageViewModel : PageViewModelBase
     }
 
     /// <summary>
-    /// Saves the skin model type on the server without a full save click.
+    /// Saves the skin model type on the server without a full save click; false when it was not
+    /// saved.
     /// </summary>
-    private async Task SaveModelTypeToServerAsync(string skinType)
+    private async Task<bool> SaveModelTypeToServerAsync(string skinType)
     {
         if (string.IsNullOrWhiteSpace(this.LauncherUser?.AccessToken))
         {
-            return;
+            return false;
         }
 
         try
@@ -211,10 +212,11 @@ public class SkinPageViewModel : PageViewModelBase
             form.Add(new StringContent(skinType), "skinType");
             request.Content = form;
             using var response = await HeaderHttpClient.SendAsync(request);
-            _ = response.IsSuccessStatusCode;
+            return response.IsSuccessStatusCode;
         }
         catch (Exception)
         {
+            return false;
         }
     }
 
@@ -538,8 +540,8 @@ public class SkinPageViewModel : PageViewModelBase
     }
 
     /// <summary>
-    /// Runs from the task pool at construction; any failure, or an unknown player, leaves the page
-    /// with its default preview.
+    /// Runs from the main thread at construction; any failure, or an unknown player, leaves the
+    /// page with its default preview.
     /// </summary>
     private async void LoadData()
     {
@@ -593,9 +595,10 @@ public class SkinPageViewModel : PageViewModelBase
         {
         }
 
-        // On any failure the preview falls back to the stock Steve skin URL so the viewer still
-        // has a skin to draw.
-        if (!skinLoaded)
+        // On a failure the preview keeps the skin it has, such as the library's server skin, and
+        // falls back to the stock Steve skin URL only when it has none, so the viewer still has a
+        // skin to draw.
+        if (!skinLoaded && string.IsNullOrWhiteSpace(_skinPreviewUrl))
         {
             _skinBase64 = "https://minotar.net/skin/MHF_Steve";
             _skinPreviewUrl = _skinBase64;
@@ -722,12 +725,17 @@ public class SkinPageViewModel : PageViewModelBase
     }
 
     /// <summary>
-    /// Saving sends only the model type; upload errors are ignored and success is always shown
-    /// before going home.
+    /// Saving sends only the model type; success is shown before going home, and a failed save
+    /// shows an error and stays on the page.
     /// </summary>
     private async Task SaveChangesAsync()
     {
-        await SaveModelTypeToServerAsync(IsSlimModel ? "slim" : "classic");
+        if (!await SaveModelTypeToServerAsync(IsSlimModel ? "slim" : "classic"))
+        {
+            ShowError("Error", L("Failed to save changes", "Не удалось сохранить изменения", "Не вдалося зберегти зміни"));
+            return;
+        }
+
         ShowSuccess("Success", L("Changes saved successfully!", "Изменения успешно сохранены!", "Зміни успішно збережено!"));
         OpenHomePage();
     }
@@ -1010,6 +1018,11 @@ public class SkinPageViewModel : PageViewModelBase
                 ShowError("Error", error);
             }
         }
+        catch (Exception ex)
+        {
+            // A file that cannot be read is reported like a refused request.
+            ShowError("Error", ex.Message);
+        }
         finally
         {
             IsLibraryBusy = false;
@@ -1174,6 +1187,11 @@ public class SkinPageViewModel : PageViewModelBase
             {
                 ShowError("Error", error);
             }
+        }
+        catch (Exception ex)
+        {
+            // A texture that cannot be read or downloaded keeps the editor open with the error.
+            ShowError("Error", ex.Message);
         }
         finally
         {

@@ -76,15 +76,15 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             }
             if (OperatingSystem.IsWindows())
             {
-                System.Diagnostics.Process.Start("explorer.exe", ViewModel.InstallationFolder);
+                System.Diagnostics.Process.Start("explorer.exe", ViewModel.InstallationFolder)?.Dispose();
             }
             else if(OperatingSystem.IsMacOS())
             {
-                System.Diagnostics.Process.Start("open", ViewModel.InstallationFolder);
+                System.Diagnostics.Process.Start("open", ViewModel.InstallationFolder)?.Dispose();
             }
             else if(OperatingSystem.IsLinux())
             {
-                System.Diagnostics.Process.Start("xdg-open", ViewModel.InstallationFolder);
+                System.Diagnostics.Process.Start("xdg-open", ViewModel.InstallationFolder)?.Dispose();
             }
         }
         catch (System.Exception e)
