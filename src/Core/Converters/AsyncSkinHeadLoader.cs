@@ -87,7 +87,6 @@ internal static class SkinImageLoader
         var url = source.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || source.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
             ? source
             : $"{TordezaSite.Origin}/api/launcher/skin/{Uri.EscapeDataString(source)}";
-        var stream = new MemoryStream(await Http.GetByteArrayAsync(url));
-        return stream;
+        return new MemoryStream(await Http.GetByteArrayAsync(url));
     }
 }

@@ -30,7 +30,8 @@ public abstract class SkinViewer
     private static byte[] GetHeadInternal(Image inputImage, int size)
     {
         // Integer division: a 64-wide skin gives 1, a 128-wide one gives 2. Widths under 64 give
-        // 0, which yields empty crop rectangles, and here a division by zero in isBigHat.
+        // 0, which yields empty crop rectangles, and in GetFront and GetBack a division by zero in
+        // hasSeparateLimbs.
         int scaleFactor = inputImage.Width / 64;
         Rectangle cropRectBase = new Rectangle(8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor);
         Rectangle cropRectOverlay = new Rectangle(40 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor);
@@ -82,9 +83,9 @@ public abstract class SkinViewer
     {
         using Image inputImage = Image.Load(Client.Security.PngOnlyImage.Options, skinStream);
         int scaleFactor = inputImage.Width / 64;
-        // Height is measured in skin units: a 128x64 image gives scaleFactor 2 and 64/2...
-        // 128/2... e.g. 128x128 gives 64, so true; 64x32 gives 32, so false.
-        bool isBigHat = inputImage.Height / scaleFactor >= 64;
+        // Height is measured in skin units: e.g. 128x128 gives 64, so true; 64x32 gives 32, so
+        // false.
+        bool hasSeparateLimbs = inputImage.Height / scaleFactor >= 64;
         Rectangle cropRectHead = new Rectangle(8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor, 8 * scaleFactor);
         Rectangle cropRectBody = new Rectangle(20 * scaleFactor, 20 * scaleFactor, 8 * scaleFactor, 12 * scaleFactor);
         Rectangle cropRectLeftLeg = new Rectangle(4 * scaleFactor, 20 * scaleFactor, 4 * scaleFactor, 12 * scaleFactor);
@@ -99,10 +100,10 @@ public abstract class SkinViewer
         using Image croppedLeftArm = inputImage.Clone(ctx => ctx.Crop(cropRectLeftArm));
         // Skins whose height in skin units is at least 64 carry their own right-limb textures;
         // shorter ones have none, so the left limb is mirrored instead.
-        using Image croppedRightLeg = isBigHat
+        using Image croppedRightLeg = hasSeparateLimbs
             ? inputImage.Clone(ctx => ctx.Crop(cropRectRightLeg))
             : croppedLeftLeg.Clone(x => x.Flip(FlipMode.Horizontal));
-        using Image croppedRightArm = isBigHat
+        using Image croppedRightArm = hasSeparateLimbs
             ? inputImage.Clone(ctx => ctx.Crop(cropRectRightArm))
             : croppedLeftArm.Clone(x => x.Flip(FlipMode.Horizontal));
         using Image croppedSecondLayerHead = inputImage.Clone(ctx => ctx.Crop(cropRectSecondLayerHead));
@@ -114,26 +115,26 @@ public abstract class SkinViewer
 
         combinedImage.Mutate(context =>
         {
-            Rectangle trg = new Rectangle(croppedLeftArm.Width, 0, croppedHead.Width, croppedHead.Height);
-            Rectangle trg2 = new Rectangle(trg.X, croppedHead.Height, croppedBody.Width, croppedBody.Height);
+            Rectangle head = new Rectangle(croppedLeftArm.Width, 0, croppedHead.Width, croppedHead.Height);
+            Rectangle body = new Rectangle(head.X, croppedHead.Height, croppedBody.Width, croppedBody.Height);
 
-            Rectangle leftArm = new Rectangle(0, trg2.Y, croppedLeftArm.Width, croppedLeftArm.Height);
-            Rectangle rightArm = new Rectangle(leftArm.Width + trg2.Width, leftArm.Y, leftArm.Width, leftArm.Height);
+            Rectangle leftArm = new Rectangle(0, body.Y, croppedLeftArm.Width, croppedLeftArm.Height);
+            Rectangle rightArm = new Rectangle(leftArm.Width + body.Width, leftArm.Y, leftArm.Width, leftArm.Height);
 
-            Rectangle leftLeg = new Rectangle(leftArm.Width, trg.Height + trg2.Height, croppedLeftLeg.Width,
+            Rectangle leftLeg = new Rectangle(leftArm.Width, head.Height + body.Height, croppedLeftLeg.Width,
                 croppedLeftLeg.Height);
-            Rectangle rightLeg = new Rectangle(leftArm.Width + leftLeg.Width, trg.Height + trg2.Height, leftLeg.Width,
+            Rectangle rightLeg = new Rectangle(leftArm.Width + leftLeg.Width, head.Height + body.Height, leftLeg.Width,
                 leftLeg.Height);
 
-            context.DrawImage(croppedHead, new Point(trg.X, trg.Y), 1f);
-            context.DrawImage(croppedBody, new Point(trg2.X, trg2.Y), 1f);
+            context.DrawImage(croppedHead, new Point(head.X, head.Y), 1f);
+            context.DrawImage(croppedBody, new Point(body.X, body.Y), 1f);
             context.DrawImage(croppedLeftArm, new Point(leftArm.X, leftArm.Y), 1f);
             context.DrawImage(croppedRightArm, new Point(rightArm.X, rightArm.Y), 1f);
             context.DrawImage(croppedLeftLeg, new Point(leftLeg.X, leftLeg.Y), 1f);
             context.DrawImage(croppedRightLeg, new Point(rightLeg.X, rightLeg.Y), 1f);
             // The second head layer is drawn last so its pixels cover the base head at the same
             // position.
-            context.DrawImage(croppedSecondLayerHead, new Point(trg.X, trg.Y), 1f);
+            context.DrawImage(croppedSecondLayerHead, new Point(head.X, head.Y), 1f);
         });
 
         // A scale of 0 would make a zero-sized image, so the picture is then kept at its composed
@@ -165,7 +166,7 @@ public abstract class SkinViewer
         int cloakScaleFactor = cloak?.Width >= 64 ? cloak.Width / 64 : 1;
         bool isBiggerCloak = cloakScaleFactor > skinScaleFactor;
 
-        bool isBigHat = skin.Height / skinScaleFactor >= 64;
+        bool hasSeparateLimbs = skin.Height / skinScaleFactor >= 64;
         Rectangle cropRectHead = new Rectangle(24 * skinScaleFactor, 8 * skinScaleFactor, 8 * skinScaleFactor,
             8 * skinScaleFactor);
         Rectangle cropRectBody = new Rectangle(32 * skinScaleFactor, 20 * skinScaleFactor, 8 * skinScaleFactor,
@@ -185,10 +186,10 @@ public abstract class SkinViewer
         Image croppedRightArm = skin.Clone(ctx => ctx.Crop(cropRectRightArm));
         // The back view uses the same rule as the front: older skins have only one set of limb
         // textures, mirrored for the other side.
-        Image croppedLeftLeg = isBigHat
+        Image croppedLeftLeg = hasSeparateLimbs
             ? skin.Clone(ctx => ctx.Crop(cropRectLeftLeg))
             : croppedRightLeg.Clone(x => x.Flip(FlipMode.Horizontal));
-        Image croppedLeftArm = isBigHat
+        Image croppedLeftArm = hasSeparateLimbs
             ? skin.Clone(ctx => ctx.Crop(cropRectLeftArm))
             : croppedRightArm.Clone(x => x.Flip(FlipMode.Horizontal));
         // When the cloak is at a higher resolution than the skin, every part is enlarged to the
@@ -281,14 +282,13 @@ public abstract class SkinViewer
         return memoryStream2.ToArray();
     }
 
-    private static Image ResizeImage(Image croppedHead, int cloakScaleFactor)
+    private static Image ResizeImage(Image image, int scaleFactor)
     {
         // Enlarges a part by a whole factor with box sampling, keeping the hard pixel edges of the
         // skin.
-        SixLabors.ImageSharp.Size newSize = croppedHead.Size();
-        croppedHead = croppedHead.Clone(ctx => ctx.Resize(
-            newSize.Width * cloakScaleFactor, newSize.Height * cloakScaleFactor, KnownResamplers.Box));
-        return croppedHead;
+        SixLabors.ImageSharp.Size size = image.Size();
+        return image.Clone(ctx => ctx.Resize(
+            size.Width * scaleFactor, size.Height * scaleFactor, KnownResamplers.Box));
     }
 
     /// <summary>

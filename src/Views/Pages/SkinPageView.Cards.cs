@@ -45,7 +45,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         addButton.Classes.Add("add");
         addButton.Click += AddSkinClick;
         // The card's own DataContext is not the page view model, so the binding starts from this
-        // view and walks to its DataContext. Not disables the button while IsBusy is true.
+        // view and walks to its DataContext. Not disables the button while IsLibraryBusy is true.
         addButton.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.IsLibraryBusy")
         {
             Source = this,

@@ -32,7 +32,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         var nameScope = new NameScope();
         nameScope.Register("Root", this);
 
-        // Item templates are chosen by the item's runtime type. Entries in MySkins/BaseSkins that
+        // Item templates are chosen by the item's runtime type. Entries in MineCards/BaseSkins that
         // are neither type get no template from here.
         DataTemplates.Add(new FuncDataTemplate<AddSkinCard>((_, _) => BuildAddSkinCard()));
         DataTemplates.Add(new FuncDataTemplate<SkinCardItem>((_, _) => BuildSkinCard()));
@@ -375,8 +375,8 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
                     new TextBlock
                     {
                         // Both titles sit in the same grid cell, and only their visibility
-                        // bindings decide which one shows. If neither IsEditingOwnSkin nor
-                        // IsEditingBaseSkin is true, the header has no title.
+                        // bindings decide which one shows. If neither EditingIsSaved nor
+                        // EditingIsBase is true, the header has no title.
                         Text = "РЕДАКТИРОВАНИЕ СКИНА",
                         [!Visual.IsVisibleProperty] = new Binding("EditingIsSaved"),
                         FontFamily = FindStaticResource("TenFont") as FontFamily ?? FontFamily.Default,
@@ -416,7 +416,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         };
 
         // The image is fed through the AsyncSkinRenderLoader attached property bound to
-        // EditorSkinUrl, not through Image.Source.
+        // EditPreviewUrl, not through Image.Source.
         var skinPreview = new Image
         {
             [!AsyncSkinRenderLoader.SourceProperty] = new Binding("EditPreviewUrl"),
@@ -458,7 +458,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             Content = "ОБЫЧНЫЕ",
             [!Button.CommandProperty] = new Binding("EditClassicCommand")
         };
-        // "dark" marks the option that is not chosen. Classic arms turn dark while IsSlimArms is
+        // "dark" marks the option that is not chosen. Classic arms turn dark while EditIsSlim is
         // true, so the selected arm type is the one without the class.
         classicArmsButton.BindClass("dark", new Binding("EditIsSlim"), null!);
 
@@ -471,7 +471,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             Content = "ТОНКИЕ",
             [!Button.CommandProperty] = new Binding("EditSlimCommand")
         };
-        // The inverse of the classic button: slim arms turn dark when IsSlimArms is false. The two
+        // The inverse of the classic button: slim arms turn dark when EditIsSlim is false. The two
         // bindings must stay negations of each other, or both or neither will look selected.
         slimArmsButton.BindClass("dark", new Binding("!EditIsSlim"), null!);
 
@@ -612,7 +612,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             {
                 new Button3D
                 {
-                    // Delete and save are disabled while IsBusy. Cancel stays enabled, so the
+                    // Delete and save are disabled while IsEditorSaving. Cancel stays enabled, so the
                     // editor can be closed during a pending operation.
                     Classes = { "red" },
                     Height = 52,
@@ -656,7 +656,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
         };
 
         // Same column layout as the own-skin actions. Here cancel takes the left slot, and "В МОИ
-        // СКИНЫ" follows CanAddToMySkins instead of IsBusy.
+        // СКИНЫ" follows CanAddSkin instead of IsEditorSaving.
         var baseSkinActions = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,10,Auto"),
@@ -666,7 +666,7 @@ public partial class SkinPageView : ReactiveUserControl<SkinPageViewModel>
             {
                 new Button3D
                 {
-                    // Shown only while IsEditingBaseSkin, in the same place as the own-skin action
+                    // Shown only while EditingIsBase, in the same place as the own-skin action
                     // row, so only one row is visible at a time.
                     Classes = { "dark" },
                     Height = 52,
