@@ -77,7 +77,7 @@ public class SettingsPageViewModel : PageViewModelBase
     public ObservableCollection<DeviceEventItem> DeviceEvents { get; } = [];
 
     // Показываем только последние события — иначе список вырастает в бесконечную стену и ничего не видно.
-    private const int EventsCollapsed = 6;
+    private const int CollapsedEventCount = 6;
     private readonly List<DeviceEventItem> _allEvents = [];
 
     [Reactive] public bool EventsExpanded { get; set; }
@@ -96,13 +96,13 @@ public class SettingsPageViewModel : PageViewModelBase
         DeviceEvents.Clear();
         // Collapsed view shows the first six entries in server order. HasMoreEvents drives the
         // toggle only when there are more than six.
-        var shown = EventsExpanded ? _allEvents : _allEvents.Take(EventsCollapsed);
+        var shown = EventsExpanded ? _allEvents : _allEvents.Take(CollapsedEventCount);
         foreach (var item in shown)
         {
             DeviceEvents.Add(item);
         }
 
-        HasMoreEvents = _allEvents.Count > EventsCollapsed;
+        HasMoreEvents = _allEvents.Count > CollapsedEventCount;
         EventsToggleText = EventsExpanded
             ? "Свернуть"
             : $"Показать все ({_allEvents.Count})";
@@ -234,7 +234,7 @@ public class SettingsPageViewModel : PageViewModelBase
                     // Цвет зависит от СМЫСЛА события, а не от его порядка в списке:
                     // раньше «первый элемент списка» = вход делал зелёным событие выхода,
                     // если оно оказывалось впереди (сервер отдаёт события по убыванию времени).
-                    var headerHexCode = typeValue switch
+                    var eventColor = typeValue switch
                     {
                         "login" => "#5FD04A",
                         "new_device" => "#F0B44C",
@@ -260,7 +260,7 @@ public class SettingsPageViewModel : PageViewModelBase
                             Time = lastItem.Time,
                             Label = $"{kindText} ×{lastCount}",
                             Ip = "",
-                            Color = headerHexCode
+                            Color = eventColor
                         };
                         continue;
                     }
@@ -274,7 +274,7 @@ public class SettingsPageViewModel : PageViewModelBase
                         Time = time,
                         Label = kindText,
                         Ip = ip,
-                        Color = headerHexCode
+                        Color = eventColor
                     };
                     _allEvents.Add(lastItem);
                 }
@@ -461,7 +461,7 @@ public class SettingsPageViewModel : PageViewModelBase
         }
 
         var cacheDirectory = CacheDirectory;
-        var result = await Task.Run(() =>
+        var (game, cache, free, total) = await Task.Run(() =>
         {
             try
             {
@@ -478,7 +478,6 @@ public class SettingsPageViewModel : PageViewModelBase
             }
         });
 
-        var (game, cache, free, total) = result;
         // The failure path returns all zeros. Returning here keeps the previous texts and also
         // avoids dividing by a zero total below.
         if (total <= 0) return;
@@ -895,7 +894,7 @@ public class SettingsPageViewModel : PageViewModelBase
         MainWindowViewModel.RestartApp();
     }
 
-    private Task OnLogout(CancellationToken arg)
+    private Task OnLogout(CancellationToken cancellationToken)
     {
         return Dispatcher.UIThread.InvokeAsync(async () =>
         {
@@ -1206,8 +1205,7 @@ public class SettingsPageViewModel : PageViewModelBase
                 // "auto" has no host to probe.
                 if (opt.Ip == "auto") continue;
 
-                var testUri = opt.Ip == "direct" ? new Uri(TordezaSite.Origin) : null;
-                var host = opt.Ip == "direct" ? testUri!.Host : opt.Ip;
+                var host = opt.Ip == "direct" ? new Uri(TordezaSite.Origin).Host : opt.Ip;
                 // Direct connection is probed on the site's HTTPS port. Listed proxies are probed
                 // on port 3128.
                 var port = opt.Ip == "direct" ? 443 : 3128;

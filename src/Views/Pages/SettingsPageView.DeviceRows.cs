@@ -97,9 +97,9 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
     }
 
     /// <summary>
-    /// Builds one info row bound to Time, Label, Color and Ip on the DataContext.
+    /// Builds one event row bound to Time, Label, Color and Ip on the DataContext.
     /// </summary>
-    private Control CreateInfoRow()
+    private Control CreateEventRow()
     {
         var grid = new Grid
         {
@@ -107,36 +107,36 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             Height = 34
         };
 
-        var label = new TextBlock
+        var time = new TextBlock
         {
             FontSize = 14,
             Foreground = new ImmutableSolidColorBrush(0xFF6B6C7Bu),
             VerticalAlignment = VerticalAlignment.Center
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Time"));
-        grid.Children.Add(label);
+        time.Bind(TextBlock.TextProperty, new Binding("Time"));
+        grid.Children.Add(time);
 
-        var value = new TextBlock
+        var label = new TextBlock
         {
             FontSize = 15,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(value, 1);
-        value.Bind(TextBlock.TextProperty, new Binding("Label"));
-        // The value's colour comes from the bound item, so each row can tint its value
+        Grid.SetColumn(label, 1);
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        // The label's colour comes from the bound item, so each row can tint its label
         // differently.
-        value.Bind(TextBlock.ForegroundProperty, new Binding("Color"));
-        grid.Children.Add(value);
+        label.Bind(TextBlock.ForegroundProperty, new Binding("Color"));
+        grid.Children.Add(label);
 
-        var note = new TextBlock
+        var ip = new TextBlock
         {
             FontSize = 14,
             Foreground = new ImmutableSolidColorBrush(0xFF6B6C7Bu),
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(note, 2);
-        note.Bind(TextBlock.TextProperty, new Binding("Ip"));
-        grid.Children.Add(note);
+        Grid.SetColumn(ip, 2);
+        ip.Bind(TextBlock.TextProperty, new Binding("Ip"));
+        grid.Children.Add(ip);
 
         return grid;
     }

@@ -29,7 +29,7 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
         LanguagesList.ItemTemplate = new FuncDataTemplate<LanguageOptionItem>((_, _) => CreateLanguageButton());
         MirrorsList.ItemTemplate = new FuncDataTemplate<MirrorOption>((_, _) => CreateOptionButton());
         DevicesList.ItemTemplate = new FuncDataTemplate<AccountDeviceItem>((_, _) => CreateDeviceRow());
-        EventsList.ItemTemplate = new FuncDataTemplate<DeviceEventItem>((_, _) => CreateInfoRow());
+        EventsList.ItemTemplate = new FuncDataTemplate<DeviceEventItem>((_, _) => CreateEventRow());
     }
 
     private async void IntFolder(object? sender, RoutedEventArgs routedEventArgs)
@@ -38,17 +38,17 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
         {
             if(this.GetVisualRoot() is MainWindow window)
             {
-                var folder = await window.StorageProvider
+                var folders = await window.StorageProvider
                     .OpenFolderPickerAsync(new()
                     {
                         AllowMultiple = false, Title = "Select a folder"
                     });
-                if (folder.Count == 1)
+                if (folders.Count == 1)
                 {
-                    var f = folder[0].Path.LocalPath;
-                    if (f.Any(char.IsWhiteSpace))
+                    var path = folders[0].Path.LocalPath;
+                    if (path.Any(char.IsWhiteSpace))
                         throw new System.Exception("Invalid folder name");
-                    ViewModel.InstallationFolder = System.IO.Path.GetFullPath(f);
+                    ViewModel.InstallationFolder = System.IO.Path.GetFullPath(path);
                     ViewModel.ChangeFolder();
                 }
             }
