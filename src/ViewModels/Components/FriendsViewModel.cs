@@ -836,14 +836,14 @@ public class FriendsViewModel : ReactiveObject
         });
     }
 
-    private void ShowNotification(string title, string message, string background)
+    private void ShowNotification(string title, string message, string accent)
     {
         if (_notifications == null) return;
 
         Dispatcher.UIThread.Post(() =>
         {
             _notifications
-                .CreateMessage(false, background, title, message)
+                .CreateMessage(false, accent, title, message)
                 .Dismiss().WithDelay(TimeSpan.FromSeconds(5))
                 .Queue();
         });

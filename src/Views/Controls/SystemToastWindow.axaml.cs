@@ -47,7 +47,7 @@ public partial class SystemToastWindow : Window
         {
             Tile.IsVisible = true;
             Tile.Classes.Add(spec.TileTone);
-            TileIcon.Data = Icon(spec.TileIcon);
+            TileIcon.Data = FindIcon(spec.TileIcon);
         }
 
         // Only PrimaryIcon decides whether the action pair is shown; the secondary button appears
@@ -55,8 +55,8 @@ public partial class SystemToastWindow : Window
         if (spec.PrimaryIcon != null)
         {
             Actions.IsVisible = true;
-            PrimaryIcon.Data = Icon(spec.PrimaryIcon);
-            SecondaryIcon.Data = Icon(spec.SecondaryIcon);
+            PrimaryIcon.Data = FindIcon(spec.PrimaryIcon);
+            SecondaryIcon.Data = FindIcon(spec.SecondaryIcon);
         }
 
         _lifetime.Tick += (_, _) => SystemToasts.Dismiss(this);
@@ -71,7 +71,7 @@ public partial class SystemToastWindow : Window
         Closed += (_, _) => _lifetime.Stop();
     }
 
-    private static Geometry? Icon(string key)
+    private static Geometry? FindIcon(string key)
     {
         // Returns null when there is no application or the key is missing or not a geometry,
         // leaving the icon blank.

@@ -19,10 +19,9 @@ public partial class SplashScreen : ReactiveWindow<SplashScreenViewModel>
     /// </summary>
     public MainWindow GetMainWindow()
     {
-        var mainWindow = new MainWindow
+        return new MainWindow
         {
             DataContext = new MainWindowViewModel()
         };
-        return mainWindow;
     }
 }
