@@ -127,9 +127,8 @@ public class ModsPageViewModel : PageViewModelBase
 
         // LoadData is queued on the main scheduler instead of called inline, so it runs after the
         // constructor returns.
-        RxApp.MainThreadScheduler.Schedule(this, static (_, state) =>
+        RxApp.MainThreadScheduler.Schedule(this, static (_, page) =>
         {
-            var page = (ModsPageViewModel)state;
             page.LoadData();
             return Disposable.Empty;
         });

@@ -610,7 +610,7 @@ public class ScreenshotsPageViewModel : PageViewModelBase
         NavigateSafely(() => new SettingsPageViewModel(_mainViewModel, LocalizationService, _settingsService, _manager, _launcherImagesService, LauncherUser), "settings");
     }
 
-    private Task OnLogout(System.Threading.CancellationToken arg)
+    private Task OnLogout(System.Threading.CancellationToken cancellationToken)
         => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
         {
             // The stored user is cleared before the login page is shown, so a relaunch does not
@@ -630,8 +630,7 @@ public class ScreenshotsPageViewModel : PageViewModelBase
     {
         try
         {
-            var page = pageFactory();
-            _mainViewModel.Router.Navigate.Execute(page);
+            _mainViewModel.Router.Navigate.Execute(pageFactory());
         }
         catch (Exception)
         {

@@ -511,7 +511,7 @@ public class SkinPageViewModel : PageViewModelBase
     /// <summary>
     /// Logout runs on the UI thread because it creates and navigates to the login page.
     /// </summary>
-    private Task OnLogout(CancellationToken arg)
+    private Task OnLogout(CancellationToken cancellationToken)
     {
         return Dispatcher.UIThread.InvokeAsync(async () =>
         {

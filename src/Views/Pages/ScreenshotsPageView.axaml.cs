@@ -1,4 +1,3 @@
-using System;
 using Avalonia.Markup.Xaml;
 using Avalonia.ReactiveUI;
 using Gml.Launcher.ViewModels.Pages;
@@ -22,7 +21,7 @@ namespace Gml.Launcher.Views.Pages
         /// </summary>
         private void InitializeComponent()
         {
-            this.WhenActivated((Action<IDisposable> disposables) => { });
+            this.WhenActivated(disposables => { });
             AvaloniaXamlLoader.Load(this);
         }
     }
